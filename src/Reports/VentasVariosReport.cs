@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Data.SqlClient;
 using DravaVo.Config;
 using DravaVo.Models;
+using VentasVariosModels = DravaVo.Models.VentasVariosModels;
 
 namespace DravaVo.Reports
 {

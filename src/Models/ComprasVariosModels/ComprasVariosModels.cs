@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace DravaVo.Models.ComprasVariosModels
+namespace DravaVo.Models.ComprasVariosNodos
 {
     // =========================================================
     // NODOS (estilo Stock) : Familia -> Grupo -> Marca
