@@ -181,7 +181,7 @@ public sealed class Traductor
 
     private static string ParteFecha(ScalarExpression e)
     {
-        var s = e is ColumnReferenceExpression c ? c.MultiPartIdentifier.Identifiers.Last().Value : e.ToString();
+        var s = e is ColumnReferenceExpression c ? c.MultiPartIdentifier.Identifiers.Last().Value : e is IdentifierLiteral il ? il.Value : e.ToString();
         return s.ToLowerInvariant() switch
         {
             "dd" or "d" or "day" => "day",

@@ -37,7 +37,9 @@ namespace DravaVo.Tests
             foreach (var f in lista)
             {
                 var partes = new List<string>();
-                foreach (var c in campos) partes.Add(f[c]?.ToString());
+                // Los importes se comparan con dos decimales, sea cual sea la escala que traigan.
+                foreach (var c in campos)
+                    partes.Add(f[c]?.Type == JTokenType.Float ? ((decimal)f[c]).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : f[c]?.ToString());
                 r.Add(string.Join("|", partes));
             }
             return r;
