@@ -73,6 +73,12 @@ public sealed class Sesion(string cadenaPg) : IDisposable
                 resultados.AddRange(EjecutarLote(texto, new Dictionary<string, Valor>(StringComparer.OrdinalIgnoreCase)));
                 break;
             }
+            case ExecuteStatement ex when ex.ExecuteSpecification.ExecutableEntity is ExecutableProcedureReference pr:
+                BloqueoDeAplicacion(ex, pr, vars);
+                break;
+            case FunctionStatementBody fn:
+                CrearFuncion(fn);
+                break;
             case SelectStatement sel:
                 Seleccionar(sel, vars, resultados);
                 break;
@@ -110,6 +116,86 @@ public sealed class Sesion(string cadenaPg) : IDisposable
         for (int i = 0; i < asignaciones.Count; i++) Variable(vars, asignaciones[i].Variable.Name).Dato = ultima[i] ?? DBNull.Value;
     }
 
+    /// <summary>sp_getapplock / sp_releaseapplock on PostgreSQL session advisory locks: 0 granted, -1 after the timeout.</summary>
+    private void BloqueoDeAplicacion(ExecuteStatement ex, ExecutableProcedureReference pr, Dictionary<string, Valor> vars)
+    {
+        var proc = pr.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value.ToLowerInvariant();
+        var args = pr.Parameters.ToDictionary(p => p.Variable?.Name ?? "", p => Evaluar(p.ParameterValue, p, "nvarchar(4000)", vars), StringComparer.OrdinalIgnoreCase);
+        var recurso = Convert.ToString(args.GetValueOrDefault("@Resource"));
+        int res;
+        if (proc == "sp_getapplock")
+        {
+            var limite = DateTime.UtcNow.AddMilliseconds(Convert.ToInt32(args.GetValueOrDefault("@LockTimeout") ?? "-1"));
+            using var cmd = Comando("SELECT pg_try_advisory_lock(hashtext($1))", new() { new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Text, Value = recurso } });
+            while (!(bool)cmd.ExecuteScalar() && DateTime.UtcNow < limite) Thread.Sleep(100);
+            res = (bool)cmd.ExecuteScalar() ? 0 : -1;
+        }
+        else if (proc == "sp_releaseapplock")
+        {
+            using var cmd = Comando("SELECT pg_advisory_unlock(hashtext($1))", new() { new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Text, Value = recurso } });
+            res = (bool)cmd.ExecuteScalar() ? 0 : -999;
+        }
+        else throw new ErrorSql($"No se encontró el procedimiento almacenado '{proc}'.", 2812);
+        if (ex.ExecuteSpecification.Variable != null) Variable(vars, ex.ExecuteSpecification.Variable.Name).Dato = res;
+    }
+
+    /// <summary>
+    /// CREATE/ALTER FUNCTION becomes a PL/pgSQL function of the same name and arguments, so queries can call it per row.
+    /// Variables become v_ locals, table variables session temp tables emptied on each call.
+    /// </summary>
+    private void CrearFuncion(FunctionStatementBody f)
+    {
+        var tablas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        string Var(string n) => tablas.Contains(n) ? Traductor.Ident("#" + n) : "v_" + n.TrimStart('@').ToLowerInvariant();
+        string Expr(TSqlFragment e) => new Traductor(e, Var).Emitir(e);
+        var decl = new System.Text.StringBuilder("_r record;\n");
+        var args = new List<string>();
+        foreach (var p in f.Parameters)
+        {
+            var tipo = TipoPg(TipoSql(p.DataType));
+            var suelto = tipo is "date" or "timestamp" ? "timestamp" : tipo.StartsWith("varchar") || tipo.StartsWith("char") ? "text" : tipo;
+            args.Add($"a_{Var(p.VariableName.Value)} {suelto}");
+            decl.Append($"{Var(p.VariableName.Value)} {tipo} := a_{Var(p.VariableName.Value)};\n");
+        }
+
+        string Cuerpo(TSqlStatement s) => s switch
+        {
+            DeclareVariableStatement d => string.Concat(d.Declarations.Select(e =>
+            {
+                decl.Append($"{Var(e.VariableName.Value)} {TipoPg(TipoSql(e.DataType))};\n");
+                return e.Value == null ? "" : $"{Var(e.VariableName.Value)} := {Expr(e.Value)};\n";
+            })),
+            DeclareTableVariableStatement t => TablaVariable(t),
+            SetVariableStatement set => $"{Var(set.Variable.Name)} := {Expr(set.Expression)};\n",
+            IfStatement si => $"IF {Expr(si.Predicate)} THEN\n{Cuerpo(si.ThenStatement)}" + (si.ElseStatement != null ? $"ELSE\n{Cuerpo(si.ElseStatement)}" : "") + "END IF;\n",
+            WhileStatement w => $"WHILE {Expr(w.Predicate)} LOOP\n{Cuerpo(w.Statement)}END LOOP;\n",
+            BeginEndBlockStatement b => string.Concat(b.StatementList.Statements.Select(Cuerpo)),
+            ReturnStatement r => $"RETURN {Expr(r.Expression)};\n",
+            SelectStatement sel when sel.QueryExpression is QuerySpecification q && q.SelectElements.OfType<SelectSetVariable>().Any() => Asignar(sel, q),
+            _ => Expr(s) + ";\n"
+        };
+        string TablaVariable(DeclareTableVariableStatement t)
+        {
+            tablas.Add(t.Body.VariableName.Value);
+            var cols = string.Join(", ", t.Body.Definition.ColumnDefinitions.Select(c => $"{Traductor.Ident(c.ColumnIdentifier.Value)} {TipoPg(TipoSql(c.DataType))}"));
+            return $"CREATE TEMP TABLE IF NOT EXISTS {Var(t.Body.VariableName.Value)} ({cols});\nDELETE FROM {Var(t.Body.VariableName.Value)};\n";
+        }
+        // SELECT @a = x, @b = y FROM ...: the last row wins and no row leaves the variables as they were.
+        string Asignar(SelectStatement sel, QuerySpecification q)
+        {
+            var sets = q.SelectElements.OfType<SelectSetVariable>().ToList();
+            var tr = new Traductor(sel, Var);
+            foreach (var a in sets) tr.Marcar(a);
+            tr.Extra = x => x is SelectSetVariable a ? $"{tr.Emitir(a.Expression)} AS c{sets.IndexOf(a)}" : null;
+            return $"FOR _r IN {tr.Emitir(sel)} LOOP\n" + string.Concat(sets.Select((a, i) => $"{Var(a.Variable.Name)} := _r.c{i};\n")) + "END LOOP;\n";
+        }
+
+        var cuerpo = string.Concat(f.StatementList.Statements.Select(Cuerpo));
+        var retorno = f.ReturnType is ScalarFunctionReturnType sr ? TipoPg(TipoSql(sr.DataType)) : "numeric";
+        using var cmd = Comando($"CREATE OR REPLACE FUNCTION {Traductor.Ident(f.Name.BaseIdentifier.Value)}({string.Join(", ", args)}) RETURNS {retorno} AS $cuerpo$\nDECLARE\n{decl}BEGIN\n{cuerpo}END\n$cuerpo$ LANGUAGE plpgsql VOLATILE", new());
+        cmd.ExecuteNonQuery();
+    }
+
     private static Valor Variable(Dictionary<string, Valor> vars, string nombre) =>
         vars.TryGetValue(nombre, out var v) ? v : throw new ErrorSql($"Debe declarar la variable escalar \"{nombre}\".", 137);
 
@@ -118,7 +204,7 @@ public sealed class Sesion(string cadenaPg) : IDisposable
         var ps = new List<NpgsqlParameter>();
         var tr = NuevoTraductor(raiz, vars, ps);
         using var cmd = Comando($"SELECT CAST(({tr.Emitir(e)}) AS {TipoPg(tipo)})", ps);
-        return cmd.ExecuteScalar() ?? DBNull.Value;
+        return Normalizar(cmd.ExecuteScalar()) ?? DBNull.Value;
     }
 
     private bool Predicado(BooleanExpression e, TSqlFragment raiz, Dictionary<string, Valor> vars)
@@ -128,6 +214,8 @@ public sealed class Sesion(string cadenaPg) : IDisposable
         using var cmd = Comando($"SELECT CASE WHEN {tr.Emitir(e)} THEN 1 ELSE 0 END", ps);
         return Convert.ToInt32(cmd.ExecuteScalar()) == 1;
     }
+
+    private static object Normalizar(object v) => v is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : v;
 
     private (string, List<NpgsqlParameter>) Traducir(TSqlFragment f, Dictionary<string, Valor> vars)
     {
@@ -222,7 +310,7 @@ public sealed class Sesion(string cadenaPg) : IDisposable
         {
             var fila = new object[rd.FieldCount];
             for (int i = 0; i < fila.Length; i++)
-                fila[i] = rd.IsDBNull(i) ? DBNull.Value : rs.Columnas[i].Tipo == TipoColumna.Texto ? Convert.ToString(rd.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) : rd.GetValue(i);
+                fila[i] = rd.IsDBNull(i) ? DBNull.Value : rs.Columnas[i].Tipo == TipoColumna.Texto ? Convert.ToString(rd.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) : Normalizar(rd.GetValue(i));
             rs.Filas.Add(fila);
         }
         // A decimal column's scale: the widest scale among its values, kept within what a .NET decimal holds.
