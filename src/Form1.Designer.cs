@@ -25,6 +25,7 @@ namespace DravaVo
         private void InitializeComponent()
         {
             this.webView21 = new Microsoft.Web.WebView2.WinForms.WebView2();
+            this.btnProbarRanking = new System.Windows.Forms.Button();
             ((System.ComponentModel.ISupportInitialize)(this.webView21)).BeginInit();
             this.SuspendLayout();
             // 
@@ -40,12 +41,24 @@ namespace DravaVo
             this.webView21.TabIndex = 0;
             this.webView21.ZoomFactor = 1D;
             // 
+            // btnProbarRanking
+            // 
+            this.btnProbarRanking.Dock = System.Windows.Forms.DockStyle.Top;
+            this.btnProbarRanking.Location = new System.Drawing.Point(0, 0);
+            this.btnProbarRanking.Name = "btnProbarRanking";
+            this.btnProbarRanking.Size = new System.Drawing.Size(983, 24);
+            this.btnProbarRanking.TabIndex = 1;
+            this.btnProbarRanking.Text = "Probar reporte";
+            this.btnProbarRanking.UseVisualStyleBackColor = true;
+            this.btnProbarRanking.Click += new System.EventHandler(this.btnProbarRanking_Click);
+            // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(983, 649);
             this.Controls.Add(this.webView21);
+            this.Controls.Add(this.btnProbarRanking);
             this.Name = "Form1";
             this.Text = "Gráficos Gerenciales";
             ((System.ComponentModel.ISupportInitialize)(this.webView21)).EndInit();
@@ -56,5 +69,6 @@ namespace DravaVo
         #endregion
 
         private Microsoft.Web.WebView2.WinForms.WebView2 webView21;
+        private System.Windows.Forms.Button btnProbarRanking;
     }
 }

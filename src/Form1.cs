@@ -83,7 +83,7 @@ namespace DravaVo
         {
             try
             {
-                var jsonPath = Path.Combine(ConfigRoot, "reporte_siga.json");
+                var jsonPath = AppPaths.JsonConfigPath;
 
                 if (!File.Exists(jsonPath))
                 {
@@ -144,9 +144,7 @@ namespace DravaVo
 
         private void CargarHtmlGlobal()
         {
-            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-
-            var indexPath = Path.Combine(baseDir, "www", "index.html");
+            var indexPath = Path.Combine(AppPaths.HtmlRootDir, "index.html");
 
             if (!File.Exists(indexPath))
             {
@@ -224,10 +222,10 @@ namespace DravaVo
                 await ShowLoaderAsync("Procesando reporte...");
 
                 // ✅ carpeta Scripts
-                var scriptsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "Scripts");
+                var scriptsDir = Path.Combine(AppPaths.HtmlRootDir, "Scripts");
 
                 // ✅ Resuelve y valida (si falta algo, lanza error claro)
-                Runtime.ReportResolve.ResolveOrThrow(config, scriptsDir, true);
+                var resolucion = Runtime.ReportResolve.ResolveOrThrow(config, scriptsDir, true);
 
                 // ✅ ejecuta SQL/Factory en segundo plano con cancelación
                 var result = await Task.Run(() =>
@@ -240,7 +238,7 @@ namespace DravaVo
                     using var conn = CreateConnection();
                     conn.Open();
 
-                    var factory = Reports.ReportFactory.Get(config.reporteId);
+                    var factory = Reports.ReportFactory.Get(resolucion.ReportId);
                     return factory.Run(conn, config);
                 }, ct);
 
@@ -264,7 +262,7 @@ namespace DravaVo
                 // shown.
                 try
                 {
-                    var scriptsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "Scripts");
+                    var scriptsDir = Path.Combine(AppPaths.HtmlRootDir, "Scripts");
                     var debug = Runtime.ReportResolve.DebugConfigAndFactory(config, scriptsDir);
 
                     MessageBox.Show(
@@ -288,7 +286,7 @@ namespace DravaVo
         {
             if (string.IsNullOrEmpty(_cachedConnectionString))
             {
-                var dsnPath = Path.Combine(ConfigRoot, "conexion.dsn");
+                var dsnPath = AppPaths.DsnPath;
                 if (!File.Exists(dsnPath))
                     throw new FileNotFoundException("No se encontró el archivo DSN.", dsnPath);
 
@@ -1269,7 +1267,7 @@ html.dravavo-export #report-root :is(div,section,header,form):has(input[type=""s
             try
             {
                 // Reuso del JSON global en C:\dorrolor\dashboard
-                var jsonPath = Path.Combine(ConfigRoot, "reporte_siga.json");
+                var jsonPath = AppPaths.JsonConfigPath;
 
                 if (!File.Exists(jsonPath))
                 {
