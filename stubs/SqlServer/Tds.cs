@@ -27,7 +27,6 @@ public sealed class Valor
 {
     public object Dato = DBNull.Value;
     public string TipoSql = "nvarchar";
-    public int Largo;
 }
 
 /// <summary>An error that goes back to the client as an ERROR token.</summary>
@@ -232,7 +231,6 @@ public sealed class TdsConexion(TcpClient cliente, Func<Sesion> crearSesion)
                 var max = BitConverter.ToUInt16(d, p); p += 2 + 5;
                 bool unicode = tipo == 0xE7 || tipo == 0xEF;
                 v.TipoSql = tipo switch { 0xE7 => "nvarchar", 0xA7 => "varchar", 0xAF => "char", _ => "nchar" };
-                v.Largo = unicode ? max / 2 : max;
                 byte[] bytes;
                 if (max == 0xFFFF)
                 {
