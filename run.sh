@@ -8,7 +8,7 @@ mkdir -p "$STATE"
 
 need_packages() {
   local missing=()
-  for p in mono-complete xvfb postgresql-15; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
+  for p in mono-complete xvfb postgresql-15 chromium; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
   if [ ${#missing[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
@@ -41,7 +41,8 @@ start_database() {
 start_display() {
   if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:57
-    if ! xdpyinfo >/dev/null 2>&1 && ! [ -e /tmp/.X11-unix/X57 ]; then
+    if ! xdpyinfo >/dev/null 2>&1; then
+      rm -f /tmp/.X57-lock /tmp/.X11-unix/X57
       Xvfb :57 -screen 0 1280x900x24 >"$STATE/xvfb.log" 2>&1 &
       sleep 2
     fi

@@ -1,0 +1,1 @@
+dibujarReporte('Clientes: días sin comprar');

@@ -1,0 +1,1 @@
+dibujarReporte('Clientes: frecuencia de compra');

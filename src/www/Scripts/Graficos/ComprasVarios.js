@@ -1,0 +1,1 @@
+dibujarReporte('Compras por familia, grupo y marca');

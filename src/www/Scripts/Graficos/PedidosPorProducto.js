@@ -1,0 +1,1 @@
+dibujarReporte('Pedidos por producto');

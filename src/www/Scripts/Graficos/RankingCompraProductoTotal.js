@@ -1,0 +1,1 @@
+dibujarReporte('Ranking de compras por producto (total)');

@@ -1,0 +1,1 @@
+dibujarReporte('Ranking de compras por proveedor (cantidad)');

@@ -1,0 +1,1 @@
+dibujarReporte('Ranking de ventas por producto');

@@ -1,0 +1,1 @@
+dibujarReporte('Ratios financieros');

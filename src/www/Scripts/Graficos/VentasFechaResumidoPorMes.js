@@ -1,0 +1,1 @@
+dibujarReporte('Ventas por fecha, resumido por mes');

@@ -1,0 +1,1 @@
+dibujarReporte('Ventas: tablero gerencial');

@@ -1,0 +1,1 @@
+dibujarReporte('Ventas por familia, grupo y marca');

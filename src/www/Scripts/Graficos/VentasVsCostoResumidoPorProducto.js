@@ -1,0 +1,1 @@
+dibujarReporte('Ventas vs. costo resumido por producto');
