@@ -69,17 +69,9 @@ namespace Microsoft.Web.WebView2.Core
                 if (string.IsNullOrEmpty(error))
                     _esperandoCarga = true;
                 else
-                    Publicar(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, Estado(error))));
+                    Publicar(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.Unknown)));
             }, TaskContinuationOptions.ExecuteSynchronously);
         }
-
-        private static CoreWebView2WebErrorStatus Estado(string error) => error switch
-        {
-            "net::ERR_NAME_NOT_RESOLVED" => CoreWebView2WebErrorStatus.HostNameNotResolved,
-            "net::ERR_CONNECTION_REFUSED" => CoreWebView2WebErrorStatus.CannotConnect,
-            "net::ERR_TIMED_OUT" => CoreWebView2WebErrorStatus.Timeout,
-            _ => CoreWebView2WebErrorStatus.Unknown
-        };
 
         private void AlRecibirEvento(string metodo, JObject p)
         {
@@ -175,7 +167,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, Timeout, CannotConnect, HostNameNotResolved }
+    public enum CoreWebView2WebErrorStatus { Unknown }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
