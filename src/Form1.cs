@@ -982,6 +982,9 @@ namespace DravaVo
                     int targetY = (int)Math.Floor(metrics.y + captured);
                     await ScrollToAsync(targetY);
                     await Task.Delay(110);
+                    // At the end of the page the browser scrolls less than asked, so the slice
+                    // starts (targetY - scrollY) CSS px below the top of the capture.
+                    var realY = double.Parse(await webView21.CoreWebView2.ExecuteScriptAsync("window.scrollY"), System.Globalization.CultureInfo.InvariantCulture);
 
                     using var stream = new MemoryStream();
 
@@ -997,11 +1000,12 @@ namespace DravaVo
 
                     // Converts CSS pixels to captured pixels. For example, 900 CSS px at dpr 1.25
                     // gives 1125 px. The result is clamped to at least 1 and at most the captured
-                    // image height.
+                    // image height below the slice's offset.
+                    int offsetNativePx = Math.Min(full.Height - 1, (int)Math.Round((targetY - realY) * metrics.dpr));
                     int hNativePx = (int)Math.Round(hCssPx * metrics.dpr);
-                    hNativePx = Math.Max(1, Math.Min(hNativePx, full.Height));
+                    hNativePx = Math.Max(1, Math.Min(hNativePx, full.Height - offsetNativePx));
 
-                    var rect = new Rectangle(0, 0, full.Width, hNativePx);
+                    var rect = new Rectangle(0, offsetNativePx, full.Width, hNativePx);
                     // Clone copies the region, so the slice outlives the source bitmap, which is
                     // disposed at the end of this iteration.
                     var slice = full.Clone(rect, PixelFormat.Format32bppArgb);

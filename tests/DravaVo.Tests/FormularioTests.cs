@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -127,8 +132,36 @@ namespace DravaVo.Tests
                 // La primera página muestra el título (texto oscuro arriba a la izquierda).
                 Assert.True(Enumerable.Range(0, 40).Any(y => Enumerable.Range(0, 200).Any(x => primera.GetPixel(x, y).R < 80)));
             }
-            for (var i = 1; i <= paginas; i++)
-                File.Delete(i == 1 ? ruta : Path.Combine(Path.GetDirectoryName(ruta), $"{Path.GetFileNameWithoutExtension(ruta)}_{i:000}.png"));
+            var rutas = Enumerable.Range(1, paginas)
+                .Select(i => i == 1 ? ruta : Path.Combine(Path.GetDirectoryName(ruta), $"{Path.GetFileNameWithoutExtension(ruta)}_{i:000}.png")).ToList();
+
+            // Apiladas, las imágenes terminan como la página en modo exportación desplazada hasta su final
+            // (la última fila de cobrosPorMedio), sin repetir filas de más arriba.
+            var apiladas = rutas.SelectMany(r => { using var b = new Bitmap(r); return Filas(b); }).ToList();
+            v.Script("document.documentElement.classList.add('dravavo-export'); window.scrollTo(0, document.documentElement.scrollHeight)");
+            Thread.Sleep(500);
+            var web = v.Web;
+            using var captura = new MemoryStream();
+            v.EnUi(() => web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, captura)).Wait();
+            captura.Position = 0;
+            List<string> final;
+            using (var b = new Bitmap(captura)) final = Filas(b);
+            // Hasta el borde inferior de #report-root en la captura (la página sigue unos píxeles de margen).
+            var fondo = (int)Math.Ceiling(double.Parse(v.Script("document.getElementById('report-root').getBoundingClientRect().bottom"), CultureInfo.InvariantCulture));
+            var cola = apiladas.Skip(apiladas.Count - 60).ToList();
+            Assert.True(cola.Distinct().Count() > 5);
+            Assert.True(final.Skip(fondo - 60).Take(60).SequenceEqual(cola), "El final del reporte no está al pie de las imágenes.");
+            rutas.ForEach(File.Delete);
+        }
+
+        // Cada fila de píxeles como texto, para comparar imágenes por filas.
+        private static List<string> Filas(Bitmap b)
+        {
+            var datos = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            var bytes = new byte[datos.Stride * b.Height];
+            Marshal.Copy(datos.Scan0, bytes, 0, bytes.Length);
+            b.UnlockBits(datos);
+            return Enumerable.Range(0, b.Height).Select(y => Convert.ToBase64String(bytes, y * datos.Stride, b.Width * 4)).ToList();
         }
 
         [Fact]
