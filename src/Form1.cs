@@ -684,7 +684,7 @@ namespace DravaVo
                 {
                     container.Page(page =>
                     {
-                        page.Size(PageSizes.A4);
+                        page.Size(landscape ? PageSizes.A4.Landscape() : PageSizes.A4);
                         page.Margin(10, Unit.Point);
                         page.PageColor(Colors.White);
 

@@ -28,6 +28,9 @@ namespace QuestPDF.Infrastructure
         public PageSize(double width, double height) { Width = width; Height = height; }
         public double Width { get; }
         public double Height { get; }
+
+        // The same size with the longer side across.
+        public PageSize Landscape() => new PageSize(Math.Max(Width, Height), Math.Min(Width, Height));
     }
 
     public interface IDocumentContainer
