@@ -47,18 +47,18 @@ namespace DravaVo.Reports
 
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
 
-                // Accepts "yyyymmdd" or "yyyy-mm-dd". Anything that is not 8 characters after
-                // removing dashes falls back to the default.
+                // Accepts "yyyymmdd" or "yyyy-mm-dd". Anything that is not a valid date of 8
+                // digits after removing dashes falls back to the default.
                 var v = valor.Trim().Replace("-", "");
 
-                return v.Length == 8 ? v : porDefecto;
+                return DateTime.TryParseExact(v, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _) ? v : porDefecto;
 
             }
 
 
 
-            // Throws on non-digits or an impossible month or day, because SanearFecha only checks
-            // the length.
+            // Receives only valid dates, because SanearFecha falls back to the default for the
+            // rest.
             static DateTime ParseFecha(string yyyymmdd)
 
                 => new DateTime(

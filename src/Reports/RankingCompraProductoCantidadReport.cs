@@ -24,7 +24,7 @@ namespace DravaVo.Reports
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
                 string f = valor.Trim().Replace("-", "");
-                if (f.Length != 8) return porDefecto;
+                if (!DateTime.TryParseExact(f, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) return porDefecto;
                 return f;
             }
 

@@ -50,11 +50,11 @@ namespace DravaVo.Reports
 
 
 
-                // Dashes are removed, and anything other than 8 characters falls back to the
-                // default.
+                // Dashes are removed, and anything other than a valid date of 8 digits falls
+                // back to the default.
                 var v = valor.Trim().Replace("-", "");
 
-                return v.Length == 8 ? v : porDefecto;
+                return DateTime.TryParseExact(v, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _) ? v : porDefecto;
 
             }
 

@@ -20,13 +20,13 @@ namespace DravaVo.Reports
 
         public object Run(SqlConnection connection, ReporteConfig config)
         {
-            // Eight characters after removing dashes or the default is used; e.g. "2024-01-31"
-            // becomes "20240131".
+            // A valid date of eight digits after removing dashes or the default is used; e.g.
+            // "2024-01-31" becomes "20240131".
             string SanearFecha(string valor, string porDefecto)
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
                 string f = valor.Trim().Replace("-", "");
-                if (f.Length != 8) return porDefecto;
+                if (!DateTime.TryParseExact(f, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) return porDefecto;
                 return f;
             }
 

@@ -20,15 +20,14 @@ namespace DravaVo.Reports
 
         public object Run(SqlConnection connection, ReporteConfig config)
         {
-            // Accepts "yyyyMMdd" or "yyyy-MM-dd"; anything not eight characters after removing
-            // dashes falls back to the default, e.g. "2024-03-15" becomes "20240315" and
-            // "2024-3-5" becomes the default. Non-digit content of the right length passes through
-            // and fails in SQL conversion.
+            // Accepts "yyyyMMdd" or "yyyy-MM-dd"; anything not a valid date of eight digits after
+            // removing dashes falls back to the default, e.g. "2024-03-15" becomes "20240315" and
+            // "2024-3-5" or "20241340" becomes the default.
             string SanearFecha(string valor, string porDefecto)
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
                 string f = valor.Trim().Replace("-", "");
-                if (f.Length != 8) return porDefecto;
+                if (!DateTime.TryParseExact(f, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) return porDefecto;
                 return f;
             }
 

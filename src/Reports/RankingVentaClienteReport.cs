@@ -8,8 +8,9 @@ using DravaVo.Models;
 namespace DravaVo.Reports
 {
     /// <summary>
-    /// Ranks customers by invoice line amount (FacVenPreVen summed per customer), with an optional
-    /// TOP N and each row's percentage of the returned rows' total.
+    /// Ranks customers by invoice line amount (FacVenPreVen summed per customer, subtracted for
+    /// credit notes 3 and 26), with an optional TOP N and each row's percentage of the returned
+    /// rows' total.
     /// </summary>
     public sealed class RankingVentaClienteReport : IReportDefinition
     {
@@ -28,7 +29,7 @@ namespace DravaVo.Reports
 
             // --- Parámetros de fecha ---
             string fechaDesde = SanearFecha(filtros.fechaDesde, "19000101");
-            // Dashes are stripped, so "2024-01-31" becomes "20240131"; anything not 8 characters
+            // Dashes are stripped, so "2024-01-31" becomes "20240131"; anything not a valid date
             // afterwards falls back to these open-ended bounds, which keeps the VarChar(8)
             // comparison on FacVenFec lexically ordered.
             string fechaHasta = SanearFecha(filtros.fechaHasta, "20991231");
@@ -69,9 +70,9 @@ WITH FacturasUnicas AS (
         c.CliId,
         c.FacVenEmp,
         CASE 
-            WHEN c.FacVenTipCmp IN (3,26) THEN -c.FacVenTotImp
-            ELSE c.FacVenTotImp 
-        END AS FacVenTotImp
+            WHEN c.FacVenTipCmp IN (3,26) THEN -1
+            ELSE 1 
+        END AS Signo
     FROM Facven c
     WHERE c.FacVenEmp = @empresa
       AND (c.SucId = @Sucursal OR @Sucursal IS NULL OR @Sucursal = '')
@@ -84,7 +85,7 @@ Totales AS (
     SELECT 
         c.CliId,
         c.CliNom,
-        SUM(d.FacVenPreVen) AS Cantidad
+        SUM(f.Signo * d.FacVenPreVen) AS Cantidad
     FROM FacturasUnicas f
     INNER JOIN Cliente c ON f.FacVenEmp = c.CliEmp AND f.CliId = c.cliId
     INNER JOIN FACVENLEVEL1 d ON f.FacVenId = d.FacVenId
@@ -195,8 +196,8 @@ ORDER BY Cantidad DESC;";
         }
 
         /// <summary>
-        /// Only removes dashes and checks length; an 8-character string that is not a valid date is
-        /// passed through unchanged.
+        /// Removes dashes and keeps the text only when it is a valid yyyyMMdd date; anything else
+        /// gives the default.
         /// </summary>
         private static string SanearFecha(string valor, string porDefecto)
         {
@@ -204,7 +205,7 @@ ORDER BY Cantidad DESC;";
                 return porDefecto;
 
             var txt = valor.Trim().Replace("-", "");
-            if (txt.Length != 8)
+            if (!DateTime.TryParseExact(txt, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _))
                 return porDefecto;
 
             return txt;

@@ -182,7 +182,7 @@ ORDER BY cantidad DESC;";
                 return porDefecto;
 
             string txt = valor.Trim().Replace("-", "");
-            if (txt.Length != 8)
+            if (!DateTime.TryParseExact(txt, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _))
                 return porDefecto;
             return txt;
         }

@@ -201,7 +201,7 @@ ORDER BY Importe DESC;
         }
 
         /// <summary>
-        /// Same 8-character rule as the other rankings; invalid input widens the range to the
+        /// Same yyyyMMdd rule as the other rankings; invalid input widens the range to the
         /// defaults.
         /// </summary>
         private static string SanearFecha(string valor, string porDefecto)
@@ -210,7 +210,7 @@ ORDER BY Importe DESC;
                 return porDefecto;
 
             var txt = valor.Trim().Replace("-", "");
-            if (txt.Length != 8)
+            if (!DateTime.TryParseExact(txt, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _))
                 return porDefecto;
 
             return txt;

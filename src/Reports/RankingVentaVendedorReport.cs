@@ -23,14 +23,14 @@ namespace DravaVo.Reports
             var filtros = config.filtros ?? new FiltrosConfig();
             var opciones = config.opciones ?? new OpcionesConfig();
 
-            // Accepts "yyyyMMdd" or "yyyy-MM-dd"; anything that is not eight characters after
-            // removing dashes falls back to the default, so a bad date widens the range instead of
+            // Accepts "yyyyMMdd" or "yyyy-MM-dd"; anything that is not a valid date of eight digits
+            // after removing dashes falls back to the default, so a bad date widens the range instead of
             // failing.
             string SanearFecha(string valor, string porDefecto)
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
                 var v = valor.Trim().Replace("-", "");
-                return (v.Length == 8) ? v : porDefecto;
+                return DateTime.TryParseExact(v, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _) ? v : porDefecto;
             }
 
             string NormalizarTexto(string valor)
@@ -78,9 +78,8 @@ namespace DravaVo.Reports
             var grupo = NormalizarEntero(filtros.grupo);
             var marca = NormalizarEntero(filtros.marca);
 
-            // Credit-type documents (3 and 26) negate the header total and type 0 zeroes it, but
-            // the ranking sums line amounts from the detail table, so those adjustments do not
-            // change the cantidad column.
+            // Credit-type documents (3 and 26) subtract their line amounts and type 0 adds nothing:
+            // the ranking sums line amounts from the detail table times the document's sign.
             var sql = @"
 WITH FacturasUnicas AS (
     SELECT 
@@ -88,10 +87,10 @@ WITH FacturasUnicas AS (
         c.VenId,
         c.FacVenEmp,
         CASE 
-            WHEN c.FacVenTipCmp IN (3,26) THEN -c.FacVenTotImp 
+            WHEN c.FacVenTipCmp IN (3,26) THEN -1 
             WHEN c.FacVenTipCmp = 0 THEN 0
-            ELSE c.FacVenTotImp 
-        END AS FacVenTotImp
+            ELSE 1 
+        END AS Signo
     FROM Facven c
     WHERE c.FacVenEmp = @empresa
       AND (c.SucId = @Sucursal OR @Sucursal IS NULL OR @Sucursal = '')
@@ -103,10 +102,10 @@ Totales AS (
     SELECT 
         v.VenId,
         v.VenNom,
-        SUM(
+        SUM(f.Signo * (
             (d.FacVenTotLinExe + d.FacVenTotLinG10 + d.FacVenTotLinG05)
             - (d.FacVenIva10Det + d.FacVenIva05Det + d.FacVenDesLin)
-        ) AS cantidad
+        )) AS cantidad
     FROM FacturasUnicas f
     INNER JOIN Vendedor v 
         ON f.FacVenEmp = v.VenEmp AND f.VenId = v.VenId

@@ -27,12 +27,12 @@ namespace DravaVo.Reports
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
                 var s = valor.Trim().Replace("-", "");
-                if (s.Length != 8) return porDefecto;
+                if (!DateTime.TryParseExact(s, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) return porDefecto;
                 return s;
             }
 
-            // Expects exactly 8 digits; SanearFecha only checks length, so non-digits or an
-            // invalid month or day throw here.
+            // Expects exactly 8 digits; SanearFecha gives the default for non-digits or an
+            // invalid month or day.
             DateTime ParseFecha(string yyyymmdd)
             {
                 // yyyymmdd -> DateTime

@@ -21,18 +21,17 @@ namespace DravaVo.Tests
         }
 
         [Fact]
-        public void ClientesDiasSinComprar_SinFilasEsError()
+        public void ClientesDiasSinComprar_SinFilasEsListaVacia()
         {
-            var ex = Assert.Throws<Exception>(() => Correr("ClientesDiasSinComprar", empresa: "9"));
-            Assert.Equal("ClientesDiasSinComprar: la consulta devolvió 0 filas.", ex.Message);
+            Assert.Empty(Json(Correr("ClientesDiasSinComprar", empresa: "9")));
         }
 
         [Fact]
         public void ClientesFrecuenciaCompra()
         {
-            // C1: del 10/01 al 05/02 son 26 días / 3 ventas; C2: 41 / 3; C3 tiene una sola venta.
+            // C1: del 10/01 al 05/02 son 26 días / 2 intervalos; C2: 41 / 2; C3 tiene una sola venta.
             var filas = Filas(Json(Correr("ClientesFrecuenciaCompra", desde: "20240101", hasta: "20240229")), "cliente", "cantidadVentas", "frecuenciaDias");
-            Assert.Equal(new[] { "Cliente Uno|3|8", "Cliente Dos|3|13" }, filas);
+            Assert.Equal(new[] { "Cliente Uno|3|13", "Cliente Dos|3|20" }, filas);
         }
 
         [Fact]

@@ -54,6 +54,8 @@ namespace DravaVo.Tests
             Assert.Equal(new[] { "1|Bebidas|1155.00", "2|Limpieza|360.00" }, Filas(d["familias"], "famId", "famDsp", "importe"));
             Assert.Equal(new[] { "Gaseosas|495.00", "Jugos|660.00", "Detergentes|360.00" }, Filas(d["grupos"], "gruDsp", "importe"));
             Assert.Equal(new[] { "2|660.00", "1|495.00", "3|360.00" }, Filas(d["marcas"], "marId", "importe"));
+            // Una fecha imposible toma el límite por defecto (1900), que aquí da lo mismo.
+            Assert.Equal(new[] { "1|Bebidas|1155.00", "2|Limpieza|360.00" }, Filas(Json(Correr("ComprasVarios", desde: "2024-13-40"))["familias"], "famId", "famDsp", "importe"));
         }
     }
 }

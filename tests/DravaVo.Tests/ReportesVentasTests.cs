@@ -41,9 +41,9 @@ namespace DravaVo.Tests
         [Fact]
         public void RankingVentaCliente()
         {
-            // Suma de precios unitarios por cliente: C3 750; C1 100+50+50+100; C2 20+50.
+            // Suma de precios unitarios por cliente, la nota de crédito 4 resta: C3 750; C1 100+50+50-100; C2 20+50.
             var filas = Filas(Json(Correr("RankingVentaCliente")), "contador", "cliId", "cliNom", "cantidad", "porcentaje");
-            Assert.Equal(new[] { "1|C3|Cliente Tres|750.00|66.96", "2|C1|Cliente Uno|300.00|26.79", "3|C2|Cliente Dos|70.00|6.25" }, filas);
+            Assert.Equal(new[] { "1|C3|Cliente Tres|750.00|81.52", "2|C1|Cliente Uno|100.00|10.87", "3|C2|Cliente Dos|70.00|7.61" }, filas);
         }
 
         [Fact]
@@ -65,22 +65,24 @@ namespace DravaVo.Tests
         [Fact]
         public void RankingVentaVendedor()
         {
-            // Sin IVA; este reporte suma también las líneas de la nota de crédito 4 y de la anulada 8 (V1).
+            // Sin IVA; la nota de crédito 4 (V1) resta y la anulada 8 (V1) no suma.
             var filas = Filas(Json(Correr("RankingVentaVendedor")), "contador", "venId", "cantidad", "porcentaje");
-            Assert.Equal(new[] { "1|V2|1863.64|53.25", "2|V1|1636.37|46.75" }, filas);
+            Assert.Equal(new[] { "1|V2|1863.64|57.75", "2|V1|1363.64|42.25" }, filas);
         }
 
         [Fact]
         public void RankingsDeVenta_TopYFiltros()
         {
             // Top 2 recorta y el porcentaje se calcula sobre lo mostrado.
-            Assert.Equal(new[] { "C3|71.43", "C1|28.57" }, Filas(Json(Correr("RankingVentaCliente", top: "2")), "cliId", "porcentaje"));
+            Assert.Equal(new[] { "C3|88.24", "C1|11.76" }, Filas(Json(Correr("RankingVentaCliente", top: "2")), "cliId", "porcentaje"));
             // "Todos" y vacío no filtran; un vendedor o una familia sí.
             Assert.Equal(3, Json(Correr("RankingVentaProducto", filtros: f => { f.vendedor = "Todos"; f.sucursal = ""; })).Count());
             Assert.Equal(new[] { "P3|15.00" }, Filas(Json(Correr("RankingVentaProducto", filtros: f => f.familia = "2")), "proId", "cantidad"));
             Assert.Equal(new[] { "V1|100.00" }, Filas(Json(Correr("RankingVentaVendedor", filtros: f => f.vendedor = "V1")), "venId", "porcentaje"));
             // Hasta el 20/01: fuera la 3 (00:00 del 20 sí entra), la 4, la 5 y la 9.
             Assert.Equal(new[] { "C1|150.00", "C2|20.00" }, Filas(Json(Correr("RankingVentaCliente", desde: "2024-01-01", hasta: "2024-01-19")), "cliId", "cantidad"));
+            // Una fecha imposible toma el límite por defecto: entra la 6 de marzo (P3 + 5).
+            Assert.Equal(new[] { "P2|27.00", "P3|20.00", "P1|6.00" }, Filas(Json(Correr("RankingVentaProducto", hasta: "2024-02-30")), "proId", "cantidad"));
         }
 
         [Fact]
@@ -101,6 +103,8 @@ namespace DravaVo.Tests
             Assert.Equal(new[] { "Gaseosas|1900.00", "Jugos|1350.00", "Detergentes|300.00" }, Filas(d["grupos"], "gruDsp", "importe"));
             Assert.Equal(new[] { "1|Marca A|1900.00", "2|Marca B|1350.00", "3|Marca C|300.00" }, Filas(d["marcas"], "marId", "marDsp", "importe"));
             Assert.Equal(new[] { "Jugos|1350.00" }, Filas(Json(Correr("VentasVarios", filtros: f => f.grupo = "2"))["grupos"], "gruDsp", "importe"));
+            // Una fecha imposible toma el límite por defecto (1900): entra la 10 de diciembre (P3 + 400).
+            Assert.Equal(new[] { "1|Bebidas|3250.00", "2|Limpieza|700.00" }, Filas(Json(Correr("VentasVarios", desde: "2024-13-40"))["familias"], "famId", "famDsp", "importe"));
         }
 
         [Fact]
@@ -112,10 +116,14 @@ namespace DravaVo.Tests
             Assert.Equal(new[] { "20240110|1300.00", "20240120|600.00", "20240125|100.00", "20240205|-100.00", "20240220|250.00" }, Filas(d["serie"], "periodoKey", "total"));
             Assert.Equal(new[] { "P2|1350.00|62.79", "P1|500.00|23.26", "P3|300.00|13.95" }, Filas(d["rankingProductos"], "codigo", "total", "porcentaje"));
             Assert.Equal(new[] { "V1|1600.00|74.42", "V2|550.00|25.58" }, Filas(d["rankingVendedores"], "codigo", "total", "porcentaje"));
+            // Cobros de las facturas 1, 2, 3 y 9: el porcentaje es sobre los cuatro medios; el neto, contra esa base.
+            Assert.Equal(new[] { "NET|2150.00|100.00", "EFE|1650.00|76.74", "TAR|300.00|13.95", "CHQ|200.00|9.30", "TRF|0.00|0.00" }, Filas(d["cobrosPorMedio"], "codigo", "total", "porcentaje"));
+            Assert.Equal("", d["monedaNom"].ToString());
 
             // En US solo la factura 5 (importe ME 2 x 100); top 1 recorta los rankings.
             var us = Json(Correr("VentasGerencialDashboard", top: "1", filtros: f => f.moneda = "US"));
             Assert.Equal("200.00", us["kpis"]["ventasNeto"].ToString());
+            Assert.Equal("Dolares", us["kpis"]["monedaNom"].ToString());
             Assert.Equal(new[] { "P1|200.00" }, Filas(us["rankingProductos"], "codigo", "total"));
         }
     }

@@ -85,11 +85,6 @@ namespace DravaVo.Reports.ClientesDiasSinComprarReports
                         });
                     }
 
-                    // An empty result is raised as an error instead of being returned as an empty
-                    // list.
-                    if (salida.Count == 0)
-                        throw new Exception("ClientesDiasSinComprar: la consulta devolvió 0 filas.");
-
                     return salida;
                 }
             }

@@ -43,9 +43,9 @@ namespace DravaVo.Reports.ClientesFrecuenciaCompraReports
                 System.Globalization.DateTimeStyles.None, out var d2))
                 hasta = d2;
 
-            // FrecuenciaDias is integer division: 90 days between first and last sale over 4 sales
-            // gives 22. The HAVING clause keeps the count above 1, so the NULLIF guard never fires
-            // in practice.
+            // FrecuenciaDias is integer division over the intervals between sales: 90 days between
+            // first and last sale over 4 sales (3 intervals) gives 30. The HAVING clause keeps the
+            // count above 1, so the NULLIF guard never fires in practice.
             const string sql = @"
 SELECT 
     LTRIM(RTRIM(c.CliRuc)) AS CliRuc,
@@ -53,7 +53,7 @@ SELECT
     COUNT(v.FacVenId) AS CantVentas,
     MIN(v.FacVenFec) AS PrimeraVenta,
     MAX(v.FacVenFec) AS UltimaVenta,
-    DATEDIFF(DAY, MIN(v.FacVenFec), MAX(v.FacVenFec)) / NULLIF(COUNT(v.FacVenId), 0) AS FrecuenciaDias
+    DATEDIFF(DAY, MIN(v.FacVenFec), MAX(v.FacVenFec)) / NULLIF(COUNT(v.FacVenId) - 1, 0) AS FrecuenciaDias
 FROM Cliente c
 INNER JOIN FacVen v 
     ON v.FacVenEmp = c.CliEmp 

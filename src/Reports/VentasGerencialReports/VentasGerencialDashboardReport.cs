@@ -61,7 +61,7 @@ BEGIN
       AND m.MonId  = @MonId;
 END
 
--- ===== DEBUG (para ver en el panel del front usando monedaNom) =====
+-- ===== DEBUG (contadores de control; no se devuelven) =====
 DECLARE @DbgFac int = 0, @DbgLin int = 0;
 DECLARE @DbgQty decimal(18,4) = 0, @DbgSumPre decimal(18,4) = 0, @DbgSumCalc decimal(18,4) = 0;
 
@@ -160,17 +160,6 @@ SELECT
           AND (@GruId IS NULL OR p.GruId = @GruId)
           AND (@MarId IS NULL OR p.MarId = @MarId)
     );
-
--- Metemos el debug en @MonedaNom (se ve en el panel del front)
-SET @MonedaNom = CONCAT(
-    @MonedaNom,
-    IIF(@MonedaNom = '', '', ' | '),
-    'DBG fac=', @DbgFac,
-    ' lin=', @DbgLin,
-    ' qty=', @DbgQty,
-    ' sumPre=', @DbgSumPre,
-    ' sumCalc=', @DbgSumCalc
-);
 
 -- =====================================================
 -- 1) KPI (ventas neto / docs / ticket / cobros / dif)
@@ -593,7 +582,7 @@ SELECT
     ROW_NUMBER() OVER (ORDER BY total DESC) AS contador,
     codigo, nombre, total,
     CAST(CASE WHEN SUM(total) OVER() = 0 THEN 0
-              ELSE ROUND(total * 100.0 / NULLIF(SUM(total) OVER(), 0), 2)
+              ELSE ROUND(total * 100.0 / NULLIF(SUM(CASE WHEN codigo <> 'NET' THEN total ELSE 0 END) OVER(), 0), 2)
          END AS DECIMAL(18,2)) AS porcentaje,
     CASE WHEN @MonMode = 2 THEN @MonedaId  ELSE '' END AS monedaId,
     CASE WHEN @MonMode = 2 THEN @MonedaNom ELSE '' END AS monedaNom
@@ -763,8 +752,8 @@ ORDER BY total DESC;
                         while (rdr.Read())
                         {
                             // This set always has five rows (EFE, CHQ, TAR, TRF, NET), even when
-                            // all totals are zero. The NET row takes part in the percentage base
-                            // like the other four.
+                            // all totals are zero. The percentage base is the four methods; NET
+                            // is shown against that base.
                             result.cobrosPorMedio.Add(new VentasGerencialCobroMedioRow
                             {
                                 contador = rdr["contador"] == DBNull.Value ? 0 : Convert.ToInt32(rdr["contador"]),
