@@ -51,7 +51,7 @@ namespace DravaVo.Reports
                 // digits after removing dashes falls back to the default.
                 var v = valor.Trim().Replace("-", "");
 
-                return DateTime.TryParseExact(v, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _) ? v : porDefecto;
+                return DateTime.TryParseExact(v, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? v : porDefecto;
 
             }
 

@@ -27,7 +27,7 @@ namespace DravaVo.Reports
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
                 var s = valor.Trim().Replace("-", "");
-                if (!DateTime.TryParseExact(s, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) return porDefecto;
+                if (!DateTime.TryParseExact(s, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)) return porDefecto;
                 return s;
             }
 
