@@ -167,24 +167,24 @@ namespace DravaVo.Reports
             {
                 // A blank empresaId is sent as NULL, and the equality test on FacVenEmp then
                 // matches no rows, giving an empty list.
-                cmd.Parameters.Add("@empresa", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrWhiteSpace(config.empresaId) ? (object)DBNull.Value : config.empresaId.Trim());
-                cmd.Parameters.Add("@fecDesde", SqlDbType.DateTime).Value = (object)desde;
-                cmd.Parameters.Add("@fecHastaExcl", SqlDbType.DateTime).Value = (object)hastaExcl;
+                cmd.Parameters.Add("@empresa", SqlDbType.VarChar, 10).Value = string.IsNullOrWhiteSpace(config.empresaId) ? (object)DBNull.Value : config.empresaId.Trim();
+                cmd.Parameters.Add("@fecDesde", SqlDbType.DateTime).Value = desde;
+                cmd.Parameters.Add("@fecHastaExcl", SqlDbType.DateTime).Value = hastaExcl;
 
                 // Empty strings become DBNull so the "@x IS NULL" branch of each SQL filter
                 // disables it.
-                cmd.Parameters.Add("@suc", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(suc) ? (object)DBNull.Value : suc);
-                cmd.Parameters.Add("@mon", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(mon) ? (object)DBNull.Value : mon);
-                cmd.Parameters.Add("@cen", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(cen) ? (object)DBNull.Value : cen);
-                cmd.Parameters.Add("@dep", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(dpt) ? (object)DBNull.Value : dpt);
+                cmd.Parameters.Add("@suc", SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(suc) ? (object)DBNull.Value : suc;
+                cmd.Parameters.Add("@mon", SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(mon) ? (object)DBNull.Value : mon;
+                cmd.Parameters.Add("@cen", SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(cen) ? (object)DBNull.Value : cen;
+                cmd.Parameters.Add("@dep", SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(dpt) ? (object)DBNull.Value : dpt;
 
                 // A null tipcmp is sent as DBNull; the SQL also treats 0 as no filter, though
                 // NormalizarEntero can pass 0 through.
-                cmd.Parameters.Add("@tipcmp", SqlDbType.Int).Value = (object)(tipcmp ?? (int?)null ?? (object)DBNull.Value);
-                cmd.Parameters.Add("@fmapgo", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(fmapgo) ? (object)DBNull.Value : fmapgo);
-                cmd.Parameters.Add("@ven", SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(ven) ? (object)DBNull.Value : ven);
+                cmd.Parameters.Add("@tipcmp", SqlDbType.Int).Value = (object)tipcmp ?? DBNull.Value;
+                cmd.Parameters.Add("@fmapgo", SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(fmapgo) ? (object)DBNull.Value : fmapgo;
+                cmd.Parameters.Add("@ven", SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(ven) ? (object)DBNull.Value : ven;
                 // NULL or 0 lets the SQL TOP use int.MaxValue, so every ranked day is returned.
-                cmd.Parameters.Add("@top", SqlDbType.Int).Value = (object)(top ?? (int?)null ?? (object)DBNull.Value);
+                cmd.Parameters.Add("@top", SqlDbType.Int).Value = (object)top ?? DBNull.Value;
 
                 List<RankingVentaDiaRow> rows = new List<RankingVentaDiaRow>();
 

@@ -98,8 +98,8 @@ namespace DravaVo.Reports
                 if (o is decimal d) return d;
                 if (o is double dbl) return (decimal)dbl;
                 if (o is float flt) return (decimal)flt;
-                if (o is int i) return (decimal)i;
-                if (o is long l) return (decimal)l;
+                if (o is int i) return i;
+                if (o is long l) return l;
 
                 // SQL decimal -> DataReader casi siempre llega como decimal
                 var str = o.ToString()?.Trim() ?? "";
@@ -214,15 +214,15 @@ DROP TABLE #Base;
                 cmd.Parameters.Add("@fecDesde", System.Data.SqlDbType.Date).Value = desdeDt;
                 cmd.Parameters.Add("@fecHasta", System.Data.SqlDbType.Date).Value = hastaDt;
 
-                cmd.Parameters.Add("@Sucursal", System.Data.SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(suc) ? (object)DBNull.Value : suc);
-                cmd.Parameters.Add("@Vendedor", System.Data.SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(ven) ? (object)DBNull.Value : ven);
-                cmd.Parameters.Add("@Zona", System.Data.SqlDbType.VarChar, 10).Value = (object)(string.IsNullOrEmpty(zona) ? (object)DBNull.Value : zona);
+                cmd.Parameters.Add("@Sucursal", System.Data.SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(suc) ? (object)DBNull.Value : suc;
+                cmd.Parameters.Add("@Vendedor", System.Data.SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(ven) ? (object)DBNull.Value : ven;
+                cmd.Parameters.Add("@Zona", System.Data.SqlDbType.VarChar, 10).Value = string.IsNullOrEmpty(zona) ? (object)DBNull.Value : zona;
 
                 // A null filter is sent as DBNull so "@Familia IS NULL" disables it; products
                 // whose FamId is NULL still appear under id 0 when no filter is set.
-                cmd.Parameters.Add("@Familia", System.Data.SqlDbType.Int).Value = (object)(fam ?? (int?)null ?? (object)DBNull.Value);
-                cmd.Parameters.Add("@Grupo", System.Data.SqlDbType.Int).Value = (object)(gru ?? (int?)null ?? (object)DBNull.Value);
-                cmd.Parameters.Add("@Marca", System.Data.SqlDbType.Int).Value = (object)(mar ?? (int?)null ?? (object)DBNull.Value);
+                cmd.Parameters.Add("@Familia", System.Data.SqlDbType.Int).Value = (object)fam ?? DBNull.Value;
+                cmd.Parameters.Add("@Grupo", System.Data.SqlDbType.Int).Value = (object)gru ?? DBNull.Value;
+                cmd.Parameters.Add("@Marca", System.Data.SqlDbType.Int).Value = (object)mar ?? DBNull.Value;
 
                 var data = new VentasVariosModels.VentasFamGruMarData();
 

@@ -634,7 +634,7 @@ ORDER BY total DESC;
 
                 // @Top limits the product and seller rankings independently, and the percentages
                 // are computed over those limited rows.
-                cmd.Parameters.Add("@Top", System.Data.SqlDbType.Int).Value = (object)top;
+                cmd.Parameters.Add("@Top", System.Data.SqlDbType.Int).Value = top;
                 var result = new VentasGerencialDashboardData();
 
                 using (var rdr = cmd.ExecuteReader())
