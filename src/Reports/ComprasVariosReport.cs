@@ -104,18 +104,18 @@ namespace DravaVo.Reports
 
 
 
-            static int? NormInt(string? ie)
+            static int? NormInt(string? id)
 
             {
 
-                ie = NormText(ie);
+                id = NormText(id);
 
-                if (string.IsNullOrEmpty(ie)) return null;
+                if (string.IsNullOrEmpty(id)) return null;
 
 
 
                 // Zero, negative and non-numeric ids also mean no filter.
-                return int.TryParse(ie.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var x) && x > 0
+                return int.TryParse(id.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var x) && x > 0
 
                     ? x : (int?)null;
 
@@ -140,7 +140,7 @@ namespace DravaVo.Reports
                     // These casts truncate, so a decimal 12.9 becomes 12.
                     case long l: return (int)l;
 
-                    case short s: return (int)s;
+                    case short s: return s;
 
                     case decimal m: return (int)m;
 
