@@ -24,8 +24,8 @@ namespace DravaVo.Reports
             var opciones = config.opciones ?? new OpcionesConfig();
 
             // Accepts "yyyyMMdd" or "yyyy-MM-dd"; anything that is not a valid date of eight digits
-            // after removing dashes falls back to the default, so a bad date widens the range instead of
-            // failing.
+            // after removing dashes falls back to the default, so a bad date widens the range
+            // instead of failing.
             string SanearFecha(string valor, string porDefecto)
             {
                 if (string.IsNullOrWhiteSpace(valor)) return porDefecto;
